@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using CoreToken;
 using Org.BouncyCastle.X509;
 using Xunit;
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using CoreToken;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
