@@ -117,13 +117,16 @@ namespace PkiServer
                         answer.Add(new XElement(Ns + "success", found));
                         break;
                     case "configAuthGoogle":
-                    case "registerAuth":
                         user = Find(arg("typeDocument"), arg("user"));
-                        if (user != null && call.Name.LocalName == "configAuthGoogle")
+                        if (user != null)
                         {
                             user["authGoogle"] = arg("qr");
                         }
-                        else if (user != null)
+                        answer.Add(new XElement(Ns + "success", user != null));
+                        break;
+                    case "registerAuth":
+                        user = Find(arg("typeDocument"), arg("user"));
+                        if (user != null)
                         {
                             user["registeredAuth"] = arg("authGoogle");
                             Console.WriteLine("registerAuth " + arg("user") + ": " + arg("authGoogle"));
