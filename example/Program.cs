@@ -10,18 +10,7 @@ namespace Example
     {
         public static void Main(string[] args)
         {
-            SecurityHelper security = new SecurityHelper();
-            security.ConfigFileExists();
-            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), CoreToken.Properties.Settings.Default.appNameTmpFolder);
-            JObject config = new JObject();
-            string[] keys = { "urlws", "userws", "passws", "statusproxy", "urlproxy", "userproxy", "passproxy" };
-            string[] values = { args[0], args[1], args[2], "false", "", "", "" };
-            for (int i = 0; i < keys.Length; i++)
-            {
-                config[keys[i]] = security.EncryptString(values[i]).TextEncript;
-            }
-            config["time"] = "1800";
-            File.WriteAllText(Path.Combine(folder, CoreToken.Properties.Settings.Default.configFile), config.ToString());
+            WriteConfiguration(args[0], args[1], args[2]);
 
             ClassToken token = new ClassToken().ImportCert(args[4], args[5], args[3]);
             if (token.Success)
@@ -37,6 +26,23 @@ namespace Example
                 Console.WriteLine("ErrorMessage: " + token.ErrorMessage);
                 Console.WriteLine("ErrorHttp: " + token.ErrorHttp);
             }
+        }
+
+        // Escribe el archivo de configuración con los valores cifrados por EncryptString
+        public static void WriteConfiguration(string urlws, string userws, string passws, string statusProxy = "false", string urlProxy = "")
+        {
+            SecurityHelper security = new SecurityHelper();
+            security.ConfigFileExists();
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), CoreToken.Properties.Settings.Default.appNameTmpFolder);
+            JObject config = new JObject();
+            string[] keys = { "urlws", "userws", "passws", "statusproxy", "urlproxy", "userproxy", "passproxy" };
+            string[] values = { urlws, userws, passws, statusProxy, urlProxy, "", "" };
+            for (int i = 0; i < keys.Length; i++)
+            {
+                config[keys[i]] = security.EncryptString(values[i]).TextEncript;
+            }
+            config["time"] = "1800";
+            File.WriteAllText(Path.Combine(folder, CoreToken.Properties.Settings.Default.configFile), config.ToString());
         }
     }
 }

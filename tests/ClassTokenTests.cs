@@ -45,7 +45,7 @@ namespace CoreToken.Tests
         public ClassTokenTests(PkiServiceFixture service)
         {
             url = service.Url;
-            SecurityHelperTests.WriteConfiguration(url, "pkiws", SoapPassword);
+            Example.Program.WriteConfiguration(url, "pkiws", SoapPassword);
         }
 
         static X509Certificate2Collection InStore(X509FindType findType, string value)
@@ -99,7 +99,7 @@ namespace CoreToken.Tests
             Assert.StartsWith("El certificado está vencido. Expiró el ", expired.ErrorMessage);
             Assert.Empty(InStore(X509FindType.FindBySubjectName, "Marta Vega"));
 
-            SecurityHelperTests.WriteConfiguration("http://127.0.0.1:" + PkiServiceFixture.FreePort() + "/pki/", "pkiws", SoapPassword);
+            Example.Program.WriteConfiguration("http://127.0.0.1:" + PkiServiceFixture.FreePort() + "/pki/", "pkiws", SoapPassword);
             ClassToken unreachable = new ClassToken().ImportCert("1001", "1234", "1");
             Assert.False(unreachable.Success);
             Assert.Equal("Usuario o PIN incorrectos.", unreachable.ErrorMessage);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 // Las pruebas comparten el archivo de configuración, el almacén y el servicio
@@ -12,21 +11,6 @@ namespace CoreToken.Tests
     {
         public static readonly string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             Properties.Settings.Default.appNameTmpFolder, Properties.Settings.Default.configFile);
-
-        // Escribe el archivo de configuración con los valores cifrados por EncryptString, como lo hace un usuario
-        public static void WriteConfiguration(string urlws, string userws, string passws, string statusProxy = "false", string urlProxy = "")
-        {
-            SecurityHelper security = new SecurityHelper();
-            security.ConfigFileExists();
-            JObject config = new JObject { ["time"] = "1800" };
-            string[] keys = { "urlws", "userws", "passws", "statusproxy", "urlproxy", "userproxy", "passproxy" };
-            string[] values = { urlws, userws, passws, statusProxy, urlProxy, "", "" };
-            for (int i = 0; i < keys.Length; i++)
-            {
-                config[keys[i]] = security.EncryptString(values[i]).TextEncript;
-            }
-            File.WriteAllText(ConfigPath, config.ToString());
-        }
 
         [Fact]
         public void EncryptedTextDecryptsBack()
@@ -41,7 +25,7 @@ namespace CoreToken.Tests
         [Fact]
         public void LoadConfigurationReadsServiceAndProxyValues()
         {
-            WriteConfiguration("http://pki.local/ws", "pkiws", "secreto", "true", "http://proxy.local:3128");
+            Example.Program.WriteConfiguration("http://pki.local/ws", "pkiws", "secreto", "true", "http://proxy.local:3128");
 
             SecurityHelper service = new SecurityHelper().LoadConfiguration(false);
             SecurityHelper proxy = new SecurityHelper().LoadConfiguration(true);
