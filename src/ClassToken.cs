@@ -57,6 +57,7 @@ namespace CoreToken
 
         public bool ConfigurationAuth(string qr, int typeDocument, string user)
         {
+            timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
             bool success = configAuthGoogle(urlPKI, digest, userSoap, Nonce, timestamp, qr, typeDocument, user);
@@ -65,6 +66,7 @@ namespace CoreToken
 
         public CoreToken.Library.PKI ChangeUserPIN(string pinActual, string pinNuevo, string tipoDoc, string documento)
         {
+            timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
             CoreToken.Library.PKI pki = changePIN(urlPKI, digest, userSoap, Nonce, timestamp, pinActual, pinNuevo, tipoDoc, documento);
@@ -88,6 +90,7 @@ namespace CoreToken
 
         public ClassToken ImportCert(string user, string pin, string typeDocument, bool authGoogle = false)
         {
+            timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
 
@@ -148,6 +151,8 @@ namespace CoreToken
 
                         // Establecer la propiedad del certificado con la función CertSetCertificateContextProperty
                         bool propertySet = CertSetCertificateContextProperty(cert.Handle, 2 /* CERT_KEY_PROV_INFO_PROP_ID */, 0, pProvInfo);
+                        Marshal.DestroyStructure(pProvInfo, typeof(CRYPT_KEY_PROV_INFO));
+                        Marshal.FreeHGlobal(pProvInfo);
 
                         if (!propertySet)
                         {
@@ -256,6 +261,7 @@ namespace CoreToken
         {
             try
             {
+                mmf?.Dispose();
                 mmf = MemoryMappedFile.CreateOrOpen("Local\\" + NameSharedMemory, 1024);
 
                 using (var accessor = mmf.CreateViewAccessor())

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using Org.BouncyCastle.X509;
 using Xunit;
 
@@ -61,6 +62,8 @@ namespace CoreToken.Tests
         public void ImportAddsCertificateAndHandsSessionToSharedMemory()
         {
             ClassToken token = new ClassToken();
+            Thread.Sleep(1000);
+            string importedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             ClassToken result = token.ImportCert("1001", "1234", "1");
 
             Assert.True(result.Success, result.ErrorMessage);
@@ -81,6 +84,7 @@ namespace CoreToken.Tests
             }
             Assert.Equal(new[] { url, "1001", "1", "1234", result.SerialNumber, "pkiws" }, fields.Take(6));
             Assert.Equal(fields[6], new soapAuthHelper().PasswordDigest(fields[7], fields[8], SoapPassword));
+            Assert.True(string.CompareOrdinal(fields[8], importedAt) >= 0, "timestamp de la construcción: " + fields[8]);
             byte[] publicKey = new X509CertificateParser().ReadCertificate(Convert.FromBase64String(token.Certx509)).CertificateStructure.SubjectPublicKeyInfo.GetEncoded();
             Assert.Equal(Convert.ToBase64String(publicKey), fields[9].Replace("\r", "").Replace("\n", ""));
             Assert.Equal(new[] { "false", "", "", "" }, fields.Skip(10));
