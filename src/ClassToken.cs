@@ -44,7 +44,7 @@ namespace CoreToken
         soapAuthHelper authHelper = new soapAuthHelper();
         SecurityHelper securityHelper = new SecurityHelper();
 
-        string timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        string timestamp;
 
         const string NameSharedMemory = "TokenVirtualPrilaRel";
         MemoryMappedFile mmf;
