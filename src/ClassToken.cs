@@ -60,8 +60,7 @@ namespace CoreToken
             timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
-            bool success = configAuthGoogle(urlPKI, digest, userSoap, Nonce, timestamp, qr, typeDocument, user);
-            return success ? true : false;
+            return configAuthGoogle(urlPKI, digest, userSoap, Nonce, timestamp, qr, typeDocument, user);
         }
 
         public CoreToken.Library.PKI ChangeUserPIN(string pinActual, string pinNuevo, string tipoDoc, string documento)
@@ -69,8 +68,7 @@ namespace CoreToken
             timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
-            CoreToken.Library.PKI pki = changePIN(urlPKI, digest, userSoap, Nonce, timestamp, pinActual, pinNuevo, tipoDoc, documento);
-            return pki;
+            return changePIN(urlPKI, digest, userSoap, Nonce, timestamp, pinActual, pinNuevo, tipoDoc, documento);
         }
 
         private void LoadConfiguration()
