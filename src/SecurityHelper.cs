@@ -77,24 +77,24 @@ namespace CoreToken
                 SecurityHelper securityHelper = new SecurityHelper();
                 if (isProxy)
                 {
-                    SecurityHelper sendUrlProxy = this.DecryptString(config.urlproxy.ToString());
-                    SecurityHelper sendUserProxy = this.DecryptString(config.userproxy.ToString());
-                    SecurityHelper sendPassProxy = this.DecryptString(config.passproxy.ToString());
-                    SecurityHelper sendStatusProxy = this.DecryptString(config.statusproxy.ToString());
-                    securityHelper.StatusProxy = sendStatusProxy.TextDecrypt;
-                    securityHelper.UrlProxy = sendUrlProxy.TextDecrypt;
-                    securityHelper.UserProxy = sendUserProxy.TextDecrypt;
-                    securityHelper.PassProxy = sendPassProxy.TextDecrypt;
+                    SecurityHelper decryptedUrlProxy = this.DecryptString(config.urlproxy.ToString());
+                    SecurityHelper decryptedUserProxy = this.DecryptString(config.userproxy.ToString());
+                    SecurityHelper decryptedPassProxy = this.DecryptString(config.passproxy.ToString());
+                    SecurityHelper decryptedStatusProxy = this.DecryptString(config.statusproxy.ToString());
+                    securityHelper.StatusProxy = decryptedStatusProxy.TextDecrypt;
+                    securityHelper.UrlProxy = decryptedUrlProxy.TextDecrypt;
+                    securityHelper.UserProxy = decryptedUserProxy.TextDecrypt;
+                    securityHelper.PassProxy = decryptedPassProxy.TextDecrypt;
                 }
                 else
                 {
-                    SecurityHelper sendUrlWs = this.DecryptString(config.urlws.ToString());
-                    SecurityHelper sendUserWs = this.DecryptString(config.userws.ToString());
-                    SecurityHelper sendPassWs = this.DecryptString(config.passws.ToString());
+                    SecurityHelper decryptedUrlWs = this.DecryptString(config.urlws.ToString());
+                    SecurityHelper decryptedUserWs = this.DecryptString(config.userws.ToString());
+                    SecurityHelper decryptedPassWs = this.DecryptString(config.passws.ToString());
                     Time = config.time.ToString();
-                    securityHelper.UrlWs = sendUrlWs.TextDecrypt;
-                    securityHelper.Username = sendUserWs.TextDecrypt;
-                    securityHelper.Password = sendPassWs.TextDecrypt;
+                    securityHelper.UrlWs = decryptedUrlWs.TextDecrypt;
+                    securityHelper.Username = decryptedUserWs.TextDecrypt;
+                    securityHelper.Password = decryptedPassWs.TextDecrypt;
                     securityHelper.Time = Time;
                 }
 
