@@ -44,8 +44,6 @@ namespace CoreToken
         soapAuthHelper authHelper = new soapAuthHelper();
         SecurityHelper securityHelper = new SecurityHelper();
 
-        string timestamp;
-
         const string NameSharedMemory = "TokenVirtualPrilaRel";
         MemoryMappedFile mmf;
 
@@ -57,7 +55,7 @@ namespace CoreToken
 
         public bool ConfigurationAuth(string qr, int typeDocument, string user)
         {
-            timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
             return configAuthGoogle(urlPKI, digest, userSoap, Nonce, timestamp, qr, typeDocument, user);
@@ -65,7 +63,7 @@ namespace CoreToken
 
         public CoreToken.Library.PKI ChangeUserPIN(string pinActual, string pinNuevo, string tipoDoc, string documento)
         {
-            timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
             return changePIN(urlPKI, digest, userSoap, Nonce, timestamp, pinActual, pinNuevo, tipoDoc, documento);
@@ -88,7 +86,7 @@ namespace CoreToken
 
         public ClassToken ImportCert(string user, string pin, string typeDocument, bool authGoogle = false)
         {
-            timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string timestamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             string Nonce = authHelper.GenerateNonce();
             string digest = authHelper.PasswordDigest(Nonce, timestamp, password);
 
